@@ -96,9 +96,9 @@ public partial class LoginWindow : Window
 
     // Theme-aware colour lookups: a colour resource found by key wins,
     // otherwise the fallback hex is used.
-    internal static Color of(string h)
+    internal static Color ParseColor(string h)
         => (Color)ColorConverter.ConvertFromString(h);
-    private SolidColorBrush pe(string colorKey, string fallbackHex)
+    private SolidColorBrush ResBrush(string colorKey, string fallbackHex)
     {
         // TryFindResource searches this window's resources, then the application's. The key must
         // name a Color, not a Brush, because the "is Color" test fails on a brush, and then the
@@ -113,7 +113,7 @@ public partial class LoginWindow : Window
         return b;
     }
     /// <summary>
-    /// The body is the same as pe, so the same key and fallback give an equal colour.
+    /// The body is the same as ResBrush, so the same key and fallback give an equal colour.
     /// </summary>
     private SolidColorBrush pf(string colorKey, string fallbackHex)
     {
