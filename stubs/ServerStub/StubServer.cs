@@ -42,6 +42,7 @@ public static class StubServer
         MapSupport(app, state, support);
         MapStubOnly(app, state);
         app.MapUpdate(contentRoot);
+        app.MapSession(state, contentRoot);
         return app;
     }
 

@@ -47,7 +47,7 @@ sealed class StubTicket(int id, StubAccount owner, string subject, string catego
     };
 }
 
-sealed class StubState
+sealed partial class StubState
 {
     public const string RecoveryAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
     public const int MaxFailures = 5;
