@@ -43,6 +43,7 @@ public static class StubServer
         MapStubOnly(app, state);
         app.MapUpdate(contentRoot);
         app.MapSession(state, contentRoot);
+        app.MapHub(state, contentRoot);
         return app;
     }
 
