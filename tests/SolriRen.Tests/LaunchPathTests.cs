@@ -10,7 +10,7 @@ namespace SolriRen.Tests;
 /// </summary>
 public class LaunchPathTests
 {
-    private static async Task<int> RunUpdaterAsync(params string[] args)
+    internal static async Task<int> RunUpdaterAsync(params string[] args)
     {
         string? exe = AppResolver.ResolveInstalledExe(KnownApps.Updater);
         if (exe == null)
