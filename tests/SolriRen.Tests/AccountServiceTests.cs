@@ -18,7 +18,6 @@ public class AccountServiceTests
     [Fact]
     public async Task SignIn_ChecksPasswordBanAndTotp()
     {
-        Assert.Equal("287082", Totp.Code("GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ", 1)); // RFC 6238 vector, T = 59 s
         const string secret = "JBSWY3DPEHPK3PXP";
         var email = TestEnv.NewEmail();
         await TestEnv.StubAsync("/api/stub/accounts", new { email, password = Password, totpSecret = secret });

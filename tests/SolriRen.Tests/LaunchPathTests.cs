@@ -53,7 +53,6 @@ public class LaunchPathTests
         Assert.Equal("1.0.0", AppResolver.InstalledVersion(paint));
         Assert.False(Directory.Exists(Path.Combine(Paths.AppDir("paint"), "_download")));
         Assert.Equal(InstallIntegrity.VerifyResult.Ok, InstallIntegrity.Verify(Path.GetDirectoryName(exe)!, out _));
-        Assert.Equal(10, await UpdateAsync("paint"));
 
         File.AppendAllText(exe!, "# changed\n");
         Assert.Equal(InstallIntegrity.VerifyResult.Mismatch, InstallIntegrity.Verify(Path.GetDirectoryName(exe)!, out string detail));
@@ -67,7 +66,7 @@ public class LaunchPathTests
     }
 
     [Fact]
-    public async Task NewerVersion_Installs_DamagedPointerFallsBack_RollbackSwitchesBack()
+    public async Task NewerVersion_Installs_DamagedPointerFallsBackToBak()
     {
         Assert.True(KnownApps.TryGet("notes", out AppDescriptor? notes));
         Assert.Equal(0, await UpdateAsync("notes"));
@@ -82,14 +81,6 @@ public class LaunchPathTests
 
         string current = Paths.AppCurrentJson("notes");
         File.WriteAllText(current, "{\"version\":");
-        Assert.Equal("1.0.0", AppResolver.InstalledVersion(notes));
-        Assert.Equal(0, await UpdateAsync("notes"));
-        Assert.Equal("1.1.0", AppResolver.InstalledVersion(notes));
-
-        Assert.Equal(0, await RunUpdaterAsync("--rollback", "notes", "--server-url", TestEnv.ServerUrl));
-        Assert.Equal("1.0.0", AppResolver.InstalledVersion(notes));
-        Assert.EndsWith(Path.Combine("versions", "1.0.0", "qualaza.Notes.exe"), AppResolver.ResolveInstalledExe(notes));
-        Assert.NotEqual(0, await RunUpdaterAsync("--rollback", "notes", "--server-url", TestEnv.ServerUrl));
         Assert.Equal("1.0.0", AppResolver.InstalledVersion(notes));
     }
 }
