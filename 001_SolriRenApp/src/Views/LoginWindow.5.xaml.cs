@@ -111,11 +111,14 @@ public partial class LoginWindow : Window
     private async Task RunStartupChecksAsync()
     {
         // A mandatory newer hub blocks the form until it is installed; the what's-new notes of
-        // this version are then moot.
-        var staged = await HubUpdater.EnsureStagedAsync(_accountService.ServerUrl);
+        // this version are then moot. EnsureStagedAsync marks whatever it stages as mandatory, so
+        // the check runs through CheckOnStartupAsync, which keeps the manifest's flag; an optional
+        // update stays in PendingReady for the hub's offer.
+        await HubUpdater.CheckOnStartupAsync(_accountService.ServerUrl);
         if (_windowClosed || _handOffDone) return;
-        if (staged is { Mandatory: true })
+        if (HubUpdater.PendingReady is { Mandatory: true } staged)
         {
+            HubUpdater.ConsumePendingReady();
             ShowForcedUpdate(staged);
             return;
         }
@@ -1469,7 +1472,7 @@ public partial class LoginWindow : Window
         _bannerIndex = 0;
         RenderBannerDots();
         await ShowBannerAsync(0);
-        if (_banners.Count > 1 && !BannerPanel.IsMouseOver && !_handOffDone)
+        if (_banners.Count > 1 && !_handOffDone)
         {
             if (_bannerTimer == null)
             {
@@ -1479,7 +1482,8 @@ public partial class LoginWindow : Window
                     if (_banners.Count > 1) GoToBanner((_bannerIndex + 1) % _banners.Count);
                 };
             }
-            _bannerTimer.Start();
+            // With the pointer over the banner, BannerArea_MouseLeave starts it.
+            if (!BannerPanel.IsMouseOver) _bannerTimer.Start();
         }
     }
 
