@@ -38,8 +38,6 @@ static class SessionEndpoints
 
     public static void MapSession(this WebApplication app, StubState state, string contentRoot)
     {
-        TrackSignIns(app, state);
-
         app.MapPost("/api/session/heartbeat", (HttpContext context, DeviceBody? body) =>
         {
             var token = StubState.BearerToken(context);
@@ -180,53 +178,6 @@ static class SessionEndpoints
                 if (account.Token == null) return Error(409, "no_session");
                 state.EndSession(account, "kicked", body.Reason);
                 return Results.Ok(new { ok = true });
-            }
-        });
-    }
-
-    /// <summary>
-    /// Records each session that a sign-in or registration starts (its address and time) and marks the
-    /// session it replaced as displaced by it. A sign-in from an address the account blocked is refused.
-    /// </summary>
-    private static void TrackSignIns(WebApplication app, StubState state)
-    {
-        app.Use(async (context, next) =>
-        {
-            var path = context.Request.Path.Value;
-            if (!HttpMethods.IsPost(context.Request.Method) || path is not ("/api/auth/login" or "/api/auth/register"))
-            {
-                await next(context);
-                return;
-            }
-            context.Request.EnableBuffering();
-            string email = "";
-            try { email = (await JsonSerializer.DeserializeAsync<LoginBody>(context.Request.Body, JsonSerializerOptions.Web))?.Email?.Trim() ?? ""; }
-            catch (JsonException) { }
-            context.Request.Body.Position = 0;
-            var address = StubState.Address(context);
-            string? before;
-            bool blocked;
-            lock (state.Gate)
-            {
-                state.Accounts.TryGetValue(email, out var account);
-                before = account?.Token;
-                blocked = account != null && path == "/api/auth/login" && state.IsBlocked(account, address);
-            }
-            if (blocked)
-            {
-                await Error(403, "device_blocked").ExecuteAsync(context);
-                return;
-            }
-            await next(context);
-            lock (state.Gate)
-            {
-                if (!state.Accounts.TryGetValue(email, out var account) || account.Token is not { } token || token == before) return;
-                var started = state.Track(account, token, address, DateTime.UtcNow);
-                if (before != null && state.SessionRecords.TryGetValue(before, out var replaced))
-                {
-                    replaced.End = "displaced";
-                    replaced.DisplacedBy = started;
-                }
             }
         });
     }

@@ -56,7 +56,7 @@ public static class StubServer
 
     private static void MapAuth(WebApplication app, StubState state)
     {
-        app.MapPost("/api/auth/login", (LoginBody body) =>
+        app.MapPost("/api/auth/login", (HttpContext context, LoginBody body) =>
         {
             var now = DateTime.UtcNow;
             var email = body.Email?.Trim() ?? "";
@@ -70,6 +70,7 @@ public static class StubServer
                     state.Fail(key, now);
                     return Error(401, "invalid_credentials");
                 }
+                if (state.IsBlocked(account, StubState.Address(context))) return Error(403, "device_blocked");
                 if (account.BannedReason != null) return Error(403, "banned", account.BannedReason);
                 if (account.TotpSecret != null)
                 {
@@ -82,11 +83,11 @@ public static class StubServer
                 }
                 state.ClearFailures(key);
                 if (!string.IsNullOrEmpty(body.Language)) account.Language = body.Language;
-                return Results.Ok(new { token = state.StartSession(account), email = account.Email, channel = account.Channel });
+                return Results.Ok(new { token = state.StartSession(account, StubState.Address(context)), email = account.Email, channel = account.Channel });
             }
         });
 
-        app.MapPost("/api/auth/register", (RegisterBody body) =>
+        app.MapPost("/api/auth/register", (HttpContext context, RegisterBody body) =>
         {
             var email = body.Email?.Trim() ?? "";
             if (!MailAddress.TryCreate(email, out var parsed) || parsed.Address != email) return Error(400, "invalid");
@@ -99,7 +100,7 @@ public static class StubServer
                 var recoveryCode = StubState.NewRecoveryCode(account);
                 return Results.Ok(new
                 {
-                    token = state.StartSession(account), email = account.Email, channel = account.Channel, recoveryCode
+                    token = state.StartSession(account, StubState.Address(context)), email = account.Email, channel = account.Channel, recoveryCode
                 });
             }
         });

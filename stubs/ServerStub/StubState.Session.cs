@@ -60,6 +60,17 @@ sealed partial class StubState
         return session;
     }
 
+    /// <summary>Records a new session and marks the one it replaced as displaced by it.</summary>
+    private void SignedIn(StubAccount account, string? replaced, string? address)
+    {
+        var started = Track(account, account.Token!, address, DateTime.UtcNow);
+        if (replaced != null && SessionRecords.TryGetValue(replaced, out var old))
+        {
+            old.End = "displaced";
+            old.DisplacedBy = started;
+        }
+    }
+
     /// <summary>Ends the account's current session and remembers why ("kicked" or "banned").</summary>
     public void EndSession(StubAccount account, string end, string? reason)
     {

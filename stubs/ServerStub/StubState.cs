@@ -107,11 +107,13 @@ sealed partial class StubState
     }
 
     /// <summary>One session per account: a new sign-in replaces (and so ends) the previous token.</summary>
-    public string StartSession(StubAccount account)
+    public string StartSession(StubAccount account, string? address)
     {
+        string? replaced = account.Token;
         EndSession(account);
         account.Token = NewToken();
         Sessions[account.Token] = account;
+        SignedIn(account, replaced, address);
         return account.Token;
     }
 
