@@ -219,7 +219,7 @@ public static class StubServer
                 var mine = state.Tickets.Where(t => t.Owner == account).OrderByDescending(t => t.Id).ToList();
                 return Results.Ok(new
                 {
-                    items = mine.Skip((number - 1) * TicketsPerPage).Take(TicketsPerPage).Select(t => t.View(false)),
+                    items = mine.Skip((number - 1) * TicketsPerPage).Take(TicketsPerPage).Select(t => t.View(false)).ToList(),
                     hasMore = mine.Count > number * TicketsPerPage
                 });
             }

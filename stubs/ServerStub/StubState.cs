@@ -43,7 +43,7 @@ sealed class StubTicket(int id, StubAccount owner, string subject, string catego
     public object View(bool withMessages) => new
     {
         id = Id, @ref = $"TK-{Id:D6}", subject, category, status = Status,
-        createdAt = CreatedAt, lastMessageAt = LastMessageAt, messages = withMessages ? Messages : null
+        createdAt = CreatedAt, lastMessageAt = LastMessageAt, messages = withMessages ? Messages.ToList() : null
     };
 }
 
