@@ -5,15 +5,7 @@ namespace SolriRen.Tests;
 
 public class AccountServiceTests
 {
-    private const string Password = "passw0rd1";
-
-    private static async Task<(AccountService service, string email)> RegisteredAsync()
-    {
-        var service = new AccountService();
-        var email = TestEnv.NewEmail();
-        Assert.True((await service.RegisterAsync(email, Password, null, "en")).ok);
-        return (service, email);
-    }
+    private const string Password = TestEnv.Password;
 
     [Fact]
     public async Task SignIn_ChecksPasswordBanAndTotp()
@@ -55,7 +47,7 @@ public class AccountServiceTests
     [Fact]
     public async Task Recovery_VerifiesCode_LimitsAttempts_AndResetsWithNewCode()
     {
-        var (registered, email) = await RegisteredAsync();
+        var (registered, email) = await TestEnv.RegisteredAsync();
         var code = registered.PendingRecoveryCode!;
         var service = new AccountService();
         Assert.Equal("invalid_code", (await service.VerifyRecoveryAsync(email, "AAAA-AAAA-AAAA-AAAA-AAAA-AAAA")).code);
@@ -103,7 +95,7 @@ public class AccountServiceTests
     [Fact]
     public async Task Tickets_OneOpenAtATime_ThreadRepliesAndClosing()
     {
-        var (service, _) = await RegisteredAsync();
+        var (service, _) = await TestEnv.RegisteredAsync();
         Assert.Equal("invalid", (await service.CreateTicketAsync("", "general", "Body")).ErrorKey);
         var created = await service.CreateTicketAsync("Cannot start", "technical", "It crashes.");
         int id = created.Data!.Id;
@@ -129,7 +121,7 @@ public class AccountServiceTests
     [Fact]
     public async Task Tickets_ListInPagesOfTwentyNewestFirst()
     {
-        var (service, _) = await RegisteredAsync();
+        var (service, _) = await TestEnv.RegisteredAsync();
         for (int i = 1; i <= 21; i++)
         {
             var ticket = await service.CreateTicketAsync($"Ticket {i}", "general", "Body");
@@ -148,7 +140,7 @@ public class AccountServiceTests
     public async Task LaunchToken_OnlyForTheCurrentSession()
     {
         Assert.Null(await new AccountService().IssueLaunchTokenAsync("someapp"));
-        var (first, email) = await RegisteredAsync();
+        var (first, email) = await TestEnv.RegisteredAsync();
         var token = await first.IssueLaunchTokenAsync("someapp");
         var redeemed = await TestEnv.StubAsync("/api/launch/redeem", new { token });
         Assert.Equal(email, redeemed.GetProperty("email").GetString());

@@ -6,21 +6,13 @@ namespace SolriRen.Tests;
 /// <summary>The account pages' data, through AccountService against the stand-in.</summary>
 public class HubDataTests
 {
-    private const string Password = "passw0rd1";
+    private const string Password = TestEnv.Password;
     private const string BtcWallet = "bc1qar0srrr7xfkvy5l643lydnw9re59gtzzwf5mdq";
-
-    private static async Task<(AccountService service, string email)> RegisteredAsync()
-    {
-        var service = new AccountService();
-        var email = TestEnv.NewEmail();
-        Assert.True((await service.RegisterAsync(email, Password, null, "en")).ok);
-        return (service, email);
-    }
 
     [Fact]
     public async Task Summary_StartsEmpty_ThenShowsPendingAndCreditedTopups()
     {
-        var (service, email) = await RegisteredAsync();
+        var (service, email) = await TestEnv.RegisteredAsync();
         var empty = (await service.GetAccountSummaryAsync())!;
         Assert.Equal((email, 0m, 0, 0, 0m), (empty.Email, empty.Balance, empty.ActiveSubscriptions, empty.ExpiringSubscriptions, empty.ReferralEarnings));
         Assert.Null(empty.PlanName);
@@ -45,7 +37,7 @@ public class HubDataTests
     [Fact]
     public async Task Activity_AfterTwoSignIns_ListsSignInsMoneyAndReviews()
     {
-        var (first, email) = await RegisteredAsync();
+        var (first, email) = await TestEnv.RegisteredAsync();
         var second = new AccountService();
         Assert.True((await second.LoginAsync(email, Password, "en", null)).ok);
         await TestEnv.StubAsync("/api/stub/hub/topup", new { email, amount = 50m });
@@ -73,7 +65,7 @@ public class HubDataTests
     [Fact]
     public async Task Subscriptions_ListPlanRenewalAndExpiringSoon()
     {
-        var (service, email) = await RegisteredAsync();
+        var (service, email) = await TestEnv.RegisteredAsync();
         Assert.Empty((await service.GetSubscriptionsAsync())!);
         foreach (var (plan, days) in new[] { ("Yearly", 365.0), ("Trial", 3.0), ("Old", -2.0) })
             await TestEnv.StubAsync("/api/stub/hub/subscription", new { email, plan, days });
@@ -92,7 +84,7 @@ public class HubDataTests
     [Fact]
     public async Task Referral_Withdraw_RefusesBadAmountsAndWallets_AcceptsAValidOne()
     {
-        var (service, email) = await RegisteredAsync();
+        var (service, email) = await TestEnv.RegisteredAsync();
         var start = (await service.GetReferralAsync())!;
         Assert.Equal((0m, 10m), (start.Earnings, start.MinWithdrawal));
         Assert.Matches("^[A-HJ-NP-Z2-9]{8}$", start.Code);
@@ -114,7 +106,7 @@ public class HubDataTests
     [Fact]
     public async Task Referral_Wallet_ChangesOnlyToAValidAddress()
     {
-        var (service, _) = await RegisteredAsync();
+        var (service, _) = await TestEnv.RegisteredAsync();
         Assert.Null((await service.GetReferralAsync())!.Wallet);
         Assert.Equal("invalid_wallet", (await service.SetReferralWalletAsync("not-a-wallet")).error);
         Assert.Equal("btc", (await service.SetReferralWalletAsync(BtcWallet)).info!.WalletCurrency);

@@ -2,6 +2,8 @@ using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
+using SolriRen.App.Services;
+using Xunit;
 
 namespace SolriRen.Tests;
 
@@ -33,7 +35,18 @@ public static class TestEnv
         Environment.SetEnvironmentVariable("QUALAZA_SERVER_URL", ServerUrl);
     }
 
+    public const string Password = "passw0rd1";
+
     public static string NewEmail() => $"u{Guid.NewGuid():N}@example.test";
+
+    /// <summary>A new account registered (and so signed in) through AccountService.</summary>
+    public static async Task<(AccountService service, string email)> RegisteredAsync()
+    {
+        var service = new AccountService();
+        var email = NewEmail();
+        Assert.True((await service.RegisterAsync(email, Password, null, "en")).ok);
+        return (service, email);
+    }
 
     /// <summary>Posts JSON to a stand-in endpoint (e.g. "/api/stub/accounts") and returns the answer's JSON.</summary>
     public static async Task<JsonElement> StubAsync(string path, object body)
