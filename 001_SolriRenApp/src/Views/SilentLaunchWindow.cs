@@ -142,6 +142,8 @@ public sealed class SilentLaunchWindow : Window
             if (!ok) { Finish(SilentOutcome.OpenBridge); return; }
         }
 
+        // The launch passes the release channel the server gave this account at sign-in.
+        HubUpdater.SetChannel(_account.Channel);
         _status.Text = loc["hub.silent.launching"].Replace("{app}", _appName);
         await AppLaunchService.LaunchAsync(_account, _appId);
         Finish(SilentOutcome.Launched);
