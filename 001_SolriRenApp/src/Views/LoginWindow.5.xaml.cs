@@ -682,7 +682,8 @@ public partial class LoginWindow : Window
 
     private async Task CompleteLoginSuccessAsync()
     {
-        if (_handOffDone || _windowClosed) return;
+        // A sign-in that was on its way when the mandatory update came up does not pass it.
+        if (_handOffDone || _windowClosed || _forcedStaged != null) return;
         _handOffDone = true;
         _bannerTimer?.Stop();
         _toastTimer?.Stop();
