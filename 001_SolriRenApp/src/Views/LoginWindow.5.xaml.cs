@@ -716,20 +716,16 @@ public partial class LoginWindow : Window
     /// <summary>
     /// Writes the account in SavedAccountsStore's format: one line per account,
     /// "base64(DPAPI(email))|base64(DPAPI(password))". The line for the same email is replaced and
-    /// the newest account comes first; lines that cannot be read here are kept as they are.
+    /// the newest account comes first; the others are the ones SavedAccountsStore.Load() reads.
     /// </summary>
     private void SaveAccount(string email, string password)
     {
         try
         {
             var lines = new List<string> { ProtectText(email) + "|" + ProtectText(password) };
-            foreach (var line in ReadSavedAccountLines())
-            {
-                var parts = line.Split('|');
-                if (parts.Length != 2) continue;
-                if (string.Equals(TryUnprotectText(parts[0]), email, StringComparison.OrdinalIgnoreCase)) continue;
-                lines.Add(line);
-            }
+            foreach (var saved in SavedAccountsStore.Load())
+                if (!string.Equals(saved.Email, email, StringComparison.OrdinalIgnoreCase))
+                    lines.Add(ProtectText(saved.Email) + "|" + ProtectText(saved.Password));
             string text = string.Join(Environment.NewLine, lines) + Environment.NewLine;
             AtomicFile.WriteText(SavedAccountsFile, text);
             AtomicFile.WriteText(SavedAccountsFile + ".bak", text);
@@ -742,33 +738,8 @@ public partial class LoginWindow : Window
         }
     }
 
-    /// <summary>The lines of the primary file, or of the .bak twin when the primary has none (as SavedAccountsStore reads).</summary>
-    private static string[] ReadSavedAccountLines()
-    {
-        foreach (var path in new[] { SavedAccountsFile, SavedAccountsFile + ".bak" })
-        {
-            try
-            {
-                if (!File.Exists(path)) continue;
-                var lines = File.ReadAllLines(path).Where(l => l.Split('|').Length == 2).ToArray();
-                if (lines.Length > 0) return lines;
-            }
-            catch { }
-        }
-        return Array.Empty<string>();
-    }
-
     private static string ProtectText(string value) =>
         Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
-
-    private static string? TryUnprotectText(string base64)
-    {
-        try
-        {
-            return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(base64), null, DataProtectionScope.CurrentUser));
-        }
-        catch { return null; }
-    }
 
     private void OpenSavedAccountsPopup()
     {
