@@ -8,6 +8,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using SolriRen.App.Localization;
 using SolriRen.App.Services;
+using SolriRen.App.Views.Hub.Dashboard;
 
 namespace SolriRen.App.Views;
 
@@ -288,7 +289,7 @@ public partial class AppHubWindow
         title.SetResourceReference(TextBlock.ForegroundProperty, "HubTextBrush");
         var body = new TextBlock { Text = notification.Body, Margin = new Thickness(0, 3, 0, 0), TextWrapping = TextWrapping.Wrap };
         body.SetResourceReference(TextBlock.ForegroundProperty, "HubTextMutedBrush");
-        var age = new TextBlock { Text = NotificationAge(notification.CreatedAt), FontSize = 11, Margin = new Thickness(0, 5, 0, 0) };
+        var age = new TextBlock { Text = AccountFormat.Ago(notification.CreatedAt), FontSize = 11, Margin = new Thickness(0, 5, 0, 0) };
         age.SetResourceReference(TextBlock.ForegroundProperty, "HubTextMutedBrush");
 
         var text = new StackPanel();
@@ -308,20 +309,6 @@ public partial class AppHubWindow
     }
 
     /// <summary>"just now", "5 minutes ago", ... (the time.* texts).</summary>
-    private static string NotificationAge(DateTime created)
-    {
-        var loc = LocalizationService.Instance;
-        var span = DateTime.UtcNow - created.ToUniversalTime();
-        if (span.TotalSeconds < 45) return loc["time.now"];
-        var (unit, count) = span.TotalMinutes < 60 ? ("min", (int)Math.Round(span.TotalMinutes))
-            : span.TotalHours < 24 ? ("hour", (int)Math.Round(span.TotalHours))
-            : span.TotalDays < 30 ? ("day", (int)Math.Round(span.TotalDays))
-            : span.TotalDays < 365 ? ("month", (int)(span.TotalDays / 30))
-            : ("year", (int)(span.TotalDays / 365));
-        count = Math.Max(1, count);
-        return count == 1 ? loc[$"time.{unit}_one"] : string.Format(loc[$"time.{unit}_other"], count);
-    }
-
     // ---- session ---------------------------------------------------------------------------
 
     /// <summary>Keeps the session alive; an ended session shows its modal, a live one gets the broadcasts.</summary>
