@@ -8,7 +8,7 @@
 //            | {state:"kicked"|"banned", reason}                  the server ended it (a ban gives its reason)
 //          keeps the session alive and records the device the client names. 401 not_logged_in for a
 //          token the server never issued or one that signed out.
-//   POST   /api/session/signout              -> {ok:true}
+//   POST   /api/session/signout              -> {ok:true}  the session's record stays, ended as signed_out.
 //   POST   /api/session/block-device         -> {ok:true}  sent with the displaced token: ends the sign-in
 //          that displaced it, refuses further sign-ins of the account from that address (login error
 //          device_blocked) and gives the session back to the caller.
@@ -51,7 +51,8 @@ static class SessionEndpoints
                     if (account.BannedReason != null) state.EndSession(account, "banned", account.BannedReason);
                     return Results.Ok(session.Status());
                 }
-                if (token == null || !state.SessionRecords.TryGetValue(token, out var ended)) return Error(401, "not_logged_in");
+                if (token == null || !state.SessionRecords.TryGetValue(token, out var ended) || ended.End == "signed_out")
+                    return Error(401, "not_logged_in");
                 // Ended with no reason recorded (a password reset): the server signed it out.
                 ended.End ??= "kicked";
                 return Results.Ok(ended.Status());
@@ -64,8 +65,7 @@ static class SessionEndpoints
             {
                 var account = state.SessionAccount(context);
                 if (account == null) return Error(401, "not_logged_in");
-                state.SessionRecords.Remove(account.Token!);
-                state.EndSession(account);
+                state.EndSession(account, "signed_out", null);
                 return Results.Ok(new { ok = true });
             }
         });

@@ -12,7 +12,7 @@ sealed class StubSession(StubAccount account, string token, string? address, Dat
     public DateTime SignedInAt { get; } = signedInAt;
     /// <summary>The machine the client names in its heartbeat.</summary>
     public string? Device;
-    /// <summary>Null while the session lives; else "displaced", "kicked" or "banned".</summary>
+    /// <summary>Null while the session lives; else "displaced", "kicked", "banned" or "signed_out".</summary>
     public string? End;
     public string? Reason;
     /// <summary>The sign-in that replaced this session (End "displaced").</summary>
@@ -71,7 +71,7 @@ sealed partial class StubState
         }
     }
 
-    /// <summary>Ends the account's current session and remembers why ("kicked" or "banned").</summary>
+    /// <summary>Ends the account's current session and remembers why ("kicked", "banned" or "signed_out").</summary>
     public void EndSession(StubAccount account, string end, string? reason)
     {
         if (account.Token != null && SessionRecords.TryGetValue(account.Token, out var session))

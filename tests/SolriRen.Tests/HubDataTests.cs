@@ -6,7 +6,6 @@ namespace SolriRen.Tests;
 /// <summary>The account pages' data, through AccountService against the stand-in.</summary>
 public class HubDataTests
 {
-    private const string Password = TestEnv.Password;
     private const string BtcWallet = "bc1qar0srrr7xfkvy5l643lydnw9re59gtzzwf5mdq";
 
     [Fact]
@@ -35,11 +34,11 @@ public class HubDataTests
     }
 
     [Fact]
-    public async Task Activity_AfterTwoSignIns_ListsSignInsMoneyAndReviews()
+    public async Task Activity_AfterLogOutAndSignIn_ListsSignInsMoneyAndReviews()
     {
         var (first, email) = await TestEnv.RegisteredAsync();
-        var second = new AccountService();
-        Assert.True((await second.LoginAsync(email, Password, "en", null)).ok);
+        Assert.True(await first.SignOutAsync());
+        var second = await TestEnv.SignedInAsync(email);
         await TestEnv.StubAsync("/api/stub/hub/topup", new { email, amount = 50m });
         await TestEnv.StubAsync("/api/stub/hub/subscription", new { email, plan = "Pro", days = 30, price = 20m });
         await TestEnv.StubAsync("/api/stub/hub/review", new { email, appId = "paint", rating = 4, comment = "Nice" });
@@ -48,7 +47,7 @@ public class HubDataTests
         Assert.Equal(2, activity.Logins.Count);
         Assert.True(activity.Logins[0].Current);
         Assert.False(activity.Logins[1].Current);
-        Assert.Equal("displaced", activity.Logins[1].Ended);
+        Assert.Equal("signed_out", activity.Logins[1].Ended);
         Assert.True(activity.Logins[0].At >= activity.Logins[1].At);
         Assert.Equal([("purchase", -20m), ("topup", 50m)], activity.Transactions.Select(t => (t.Type, t.Amount)));
         Assert.Equal(("Pro", 20m), (Assert.Single(activity.Spent).Item, activity.Spent[0].Amount));

@@ -48,6 +48,14 @@ public static class TestEnv
         return (service, email);
     }
 
+    /// <summary>A new AccountService signed in to an existing account.</summary>
+    public static async Task<AccountService> SignedInAsync(string email)
+    {
+        var service = new AccountService();
+        Assert.True((await service.LoginAsync(email, Password, "en", null)).ok);
+        return service;
+    }
+
     /// <summary>Posts JSON to a stand-in endpoint (e.g. "/api/stub/accounts") and returns the answer's JSON.</summary>
     public static async Task<JsonElement> StubAsync(string path, object body)
     {
