@@ -13,19 +13,8 @@ namespace SolriRen.Tests;
 [Collection("hub-settings")]
 public class LaunchTests
 {
-    private const string Password = "Launch-pass1";
-
     /// <summary>Installs the updater stand-in under Apps/updater when missing.</summary>
     private static async Task EnsureUpdaterAsync() => Assert.Equal(0, await LaunchPathTests.RunUpdaterAsync("--self-install"));
-
-    private static async Task<AccountService> SignInAsync()
-    {
-        string email = TestEnv.NewEmail();
-        await TestEnv.StubAsync("/api/stub/accounts", new { email, password = Password });
-        var account = new AccountService();
-        Assert.True((await account.LoginAsync(email, Password, "en", null)).ok);
-        return account;
-    }
 
     private static Task AnnounceAsync(string appId, string version, string exe, string content) =>
         TestEnv.StubAsync($"/api/stub/update/{appId}", new { version, exe, files = new Dictionary<string, string> { [exe] = content } });
@@ -49,7 +38,7 @@ public class LaunchTests
         Assert.True(await AppLaunchService.UninstallAsync("paint"));
         string record = Path.Combine(TestEnv.Home, "paint-started.txt");
         await AnnounceAsync("paint", "1.2.0", "qualaza.Paint.exe", Recorder(record, "exec sleep 60\n"));
-        AccountService account = await SignInAsync();
+        var (account, _) = await TestEnv.RegisteredAsync();
 
         Assert.True(await AppLaunchService.LaunchAsync(account, "paint"));
         Assert.True(KnownApps.TryGet("paint", out AppDescriptor? paint));
@@ -80,7 +69,7 @@ public class LaunchTests
         string record = Path.Combine(TestEnv.Home, "notes-started.txt");
         string script = Recorder(record);
         await AnnounceAsync("notes", "1.2.0", "qualaza.Notes.exe", script);
-        AccountService account = await SignInAsync();
+        var (account, _) = await TestEnv.RegisteredAsync();
         Assert.True(await AppLaunchService.LaunchAsync(account, "notes"));
         Assert.True(KnownApps.TryGet("notes", out AppDescriptor? notes));
         string exe = AppResolver.ResolveInstalledExe(notes)!;
@@ -103,7 +92,7 @@ public class LaunchTests
         Assert.True(await AppLaunchService.UninstallAsync("paint"));
         string record = Path.Combine(TestEnv.Home, "paint-rollback.txt");
         await AnnounceAsync("paint", "1.3.0", "qualaza.Paint.exe", Recorder(record));
-        AccountService account = await SignInAsync();
+        var (account, _) = await TestEnv.RegisteredAsync();
         Assert.True(await AppLaunchService.LaunchAsync(account, "paint"));
         await WaitForLinesAsync(record, 1);
 

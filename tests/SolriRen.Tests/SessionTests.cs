@@ -9,31 +9,14 @@ namespace SolriRen.Tests;
 
 public class SessionTests
 {
-    private const string Password = "passw0rd1";
-
-    private static async Task<string> AccountAsync()
-    {
-        var email = TestEnv.NewEmail();
-        await TestEnv.StubAsync("/api/stub/accounts", new { email, password = Password });
-        return email;
-    }
-
-    private static async Task<AccountService> SignedInAsync(string email)
-    {
-        var service = new AccountService();
-        Assert.True((await service.LoginAsync(email, Password, "en", null)).ok);
-        return service;
-    }
-
     [Fact]
     public async Task Notifications_PageByCursor_NewestFirst_AndDeleteAll()
     {
-        var email = await AccountAsync();
-        var other = await AccountAsync();
+        var (service, email) = await TestEnv.RegisteredAsync();
+        var other = (await TestEnv.RegisteredAsync()).email;
         for (int i = 1; i <= 23; i++)
             await TestEnv.StubAsync("/api/stub/notifications", new { email, title = "n" + i, body = "body " + i, type = i == 23 ? "warning" : "info" });
         await TestEnv.StubAsync("/api/stub/notifications", new { email = other, title = "theirs", body = "x" });
-        var service = await SignedInAsync(email);
 
         var first = await service.GetNotificationsAsync(null);
         Assert.True(first.Ok && first.HasMore);
@@ -49,18 +32,17 @@ public class SessionTests
         Assert.True(after.Ok);
         Assert.Empty(after.Items);
         Assert.Equal(0, after.Total);
-        Assert.Equal(1, (await (await SignedInAsync(other)).GetNotificationsAsync(null)).Total);
+        Assert.Equal(1, (await (await TestEnv.SignedInAsync(other)).GetNotificationsAsync(null)).Total);
         Assert.False((await new AccountService().GetNotificationsAsync(null)).Ok);
     }
 
     [Fact]
     public async Task SecondSignIn_DisplacesFirst_WithDetail_AndBlockDeviceEndsIt()
     {
-        var email = await AccountAsync();
-        var owner = await SignedInAsync(email);
+        var (owner, email) = await TestEnv.RegisteredAsync();
         Assert.Equal("ok", (await owner.HeartbeatAsync())!.State);
         var before = DateTime.UtcNow.AddSeconds(-1);
-        var intruder = await SignedInAsync(email);
+        var intruder = await TestEnv.SignedInAsync(email);
         Assert.Equal("ok", (await intruder.HeartbeatAsync())!.State);
 
         var displaced = (await owner.HeartbeatAsync())!;
@@ -75,7 +57,7 @@ public class SessionTests
         Assert.Equal("ok", (await owner.HeartbeatAsync())!.State);
         Assert.NotNull(await owner.IssueLaunchTokenAsync("notes"));
         // The blocked address may not sign in to the account again, and the owner's session stays.
-        Assert.Equal("device_blocked", (await new AccountService().LoginAsync(email, Password, "en", null)).code);
+        Assert.Equal("device_blocked", (await new AccountService().LoginAsync(email, TestEnv.Password, "en", null)).code);
         Assert.Equal("ok", (await owner.HeartbeatAsync())!.State);
         Assert.Equal("session_changed", (await owner.BlockDeviceAsync()).code);
     }
@@ -83,34 +65,32 @@ public class SessionTests
     [Fact]
     public async Task BlockAccount_EndsTheOtherSignIn_AndRetiresThePassword()
     {
-        var email = await AccountAsync();
-        var owner = await SignedInAsync(email);
-        var intruder = await SignedInAsync(email);
+        var (owner, email) = await TestEnv.RegisteredAsync();
+        var intruder = await TestEnv.SignedInAsync(email);
         Assert.True((await owner.BlockAccountAsync()).ok);
         Assert.Equal("kicked", (await intruder.HeartbeatAsync())!.State);
         Assert.Equal("kicked", (await owner.HeartbeatAsync())!.State);
-        Assert.Equal("invalid_credentials", (await new AccountService().LoginAsync(email, Password, "en", null)).code);
+        Assert.Equal("invalid_credentials", (await new AccountService().LoginAsync(email, TestEnv.Password, "en", null)).code);
     }
 
     [Fact]
     public async Task BanAndKick_AreReportedToTheSession()
     {
-        var email = await AccountAsync();
-        var service = await SignedInAsync(email);
+        var (service, email) = await TestEnv.RegisteredAsync();
         await TestEnv.StubAsync("/api/stub/sessions/kick", new { email });
         Assert.Equal("kicked", (await service.HeartbeatAsync())!.State);
 
-        service = await SignedInAsync(email);
+        service = await TestEnv.SignedInAsync(email);
         await TestEnv.StubAsync("/api/stub/accounts/ban", new { email, reason = "chargeback" });
         var banned = (await service.HeartbeatAsync())!;
         Assert.Equal(("banned", "chargeback"), (banned.State, banned.Reason));
-        Assert.Equal("banned", (await new AccountService().LoginAsync(email, Password, "en", null)).code);
+        Assert.Equal("banned", (await new AccountService().LoginAsync(email, TestEnv.Password, "en", null)).code);
     }
 
     [Fact]
     public async Task SignOut_EndsTheSessionOnTheServer()
     {
-        var service = await SignedInAsync(await AccountAsync());
+        var (service, _) = await TestEnv.RegisteredAsync();
         var token = (string)typeof(AccountService).GetField("_token", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!;
         Assert.True(await service.SignOutAsync());
         Assert.False(service.IsLoggedIn);
