@@ -3,7 +3,7 @@
 // content folder next to the binary.
 //
 // Errors: any 4xx/5xx answers {"error":"<code>","detail":"...","retryAfter":n}.
-// API: see the "Server API" of the team contract; AccountService is its client.
+// AccountService is its client.
 //
 // Stand-in-only endpoints (for tests; a real server has admin tools instead):
 //   POST /api/stub/accounts {email,password,totpSecret?,bannedReason?,channel?} -> {email,recoveryCode}
@@ -82,7 +82,6 @@ public static class StubServer
                     }
                 }
                 state.ClearFailures(key);
-                if (!string.IsNullOrEmpty(body.Language)) account.Language = body.Language;
                 return Results.Ok(new { token = state.StartSession(account, StubState.Address(context)), email = account.Email, channel = account.Channel });
             }
         });
@@ -96,7 +95,6 @@ public static class StubServer
             {
                 if (state.Accounts.ContainsKey(email)) return Error(409, "email_taken");
                 var account = state.AddAccount(email, body.Password!);
-                if (!string.IsNullOrEmpty(body.Language)) account.Language = body.Language;
                 var recoveryCode = StubState.NewRecoveryCode(account);
                 return Results.Ok(new
                 {
@@ -321,8 +319,8 @@ public static class StubServer
     }
 }
 
-sealed record LoginBody(string? Email, string? Password, string? Language, string? TotpCode);
-sealed record RegisterBody(string? Email, string? Password, string? ReferralCode, string? Language);
+sealed record LoginBody(string? Email, string? Password, string? TotpCode);
+sealed record RegisterBody(string? Email, string? Password, string? ReferralCode);
 sealed record RecoveryBody(string? Email, string? Code, string? NewPassword);
 sealed record LaunchBody(string? AppId);
 sealed record RedeemBody(string? Token);

@@ -11,7 +11,6 @@ sealed class StubAccount(string email)
     public string? TotpSecret;
     public string? BannedReason;
     public string Channel = "stable";
-    public string Language = "en";
     public string? Token;
 }
 

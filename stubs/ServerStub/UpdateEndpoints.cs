@@ -2,10 +2,9 @@
 //
 // Announcements come from content/update/<appId>[.<channel>].json:
 //   {"version":"1.0.0","mandatory":false,"exe":"name","releaseNotes":{"en":"...","ro":"..."}}
-// The package of <appId> <version> is content/update/packages/<appId>-<version>.zip when that file
-// exists; otherwise it is built in memory at start from the files in content/apps/<appId>/<version>/,
-// with an app.manifest.json ({exe, files:[{path, sha256, size}]}) computed from them, so no binary is
-// committed. The child apps' "exe" files there are small shell scripts: enough for the Linux tests,
+// The package of <appId> <version> is built in memory at start from the files in
+// content/apps/<appId>/<version>/, with an app.manifest.json ({exe, files:[{path, sha256, size}]})
+// computed from them, so no binary is committed. The child apps' "exe" files there are small shell scripts: enough for the Linux tests,
 // not runnable on Windows.
 //
 // The stand-in cannot sign with the maker's key, so "signature" is always null: the hub refuses the
@@ -14,7 +13,7 @@
 // Stand-in-only endpoints (tests):
 //   POST   /api/stub/update/{appId}?channel=c   announce a release, replacing the current one; body
 //          {"version":"1.1.0","notes":{"en":"..."},"mandatory":false,"sizeBytes":n,
-//           "packageBase64":"<zip>" | "files":{"rel/path":"text"},"exe":"name"}
+//           "files":{"rel/path":"text"},"exe":"name"}
 //          "files" builds a package like the content folder does; "sizeBytes" overrides the announced
 //          size (a "too large" release). Answers the manifest as GET does.
 //   DELETE /api/stub/update/{appId}?channel=c   nothing announced any more.
@@ -41,7 +40,6 @@ public static class UpdateEndpoints
         // Only in POST /api/stub/update bodies:
         public Dictionary<string, string>? Notes { get; set; }
         public long? SizeBytes { get; set; }
-        public string? PackageBase64 { get; set; }
         public Dictionary<string, string>? Files { get; set; }
     }
 
@@ -61,11 +59,9 @@ public static class UpdateEndpoints
                 string key = Path.GetFileNameWithoutExtension(file);
                 string appId = key.Split('.')[0];
                 var announcement = JsonSerializer.Deserialize<Announcement>(File.ReadAllText(file), JsonOptions)!;
-                string zip = Path.Combine(updateDir, "packages", $"{appId}-{announcement.Version}.zip");
                 string folder = Path.Combine(contentRoot, "apps", appId, announcement.Version);
-                byte[] package = File.Exists(zip) ? File.ReadAllBytes(zip)
-                    : Directory.Exists(folder) ? BuildPackage(ReadFolder(folder), announcement.Exe)
-                    : throw new InvalidOperationException($"{file}: no package {zip} and no folder {folder}");
+                byte[] package = Directory.Exists(folder) ? BuildPackage(ReadFolder(folder), announcement.Exe)
+                    : throw new InvalidOperationException($"{file}: no folder {folder}");
                 packages[$"{appId}/{announcement.Version}"] = package;
                 releases[key] = new Release(announcement.Version, announcement.Mandatory,
                     announcement.ReleaseNotes ?? new Dictionary<string, string>(), null);
@@ -91,16 +87,11 @@ public static class UpdateEndpoints
 
         app.MapPost("/api/stub/update/{appId}", (HttpRequest request, string appId, string? channel, Announcement body) =>
         {
-            byte[]? package;
-            try
-            {
-                package = body.PackageBase64 != null ? Convert.FromBase64String(body.PackageBase64)
-                    : body.Files is { Count: > 0 } ? BuildPackage(body.Files.ToDictionary(f => f.Key, f => Encoding.UTF8.GetBytes(f.Value)), body.Exe)
-                    : null;
-            }
-            catch (FormatException) { package = null; }
+            byte[]? package = body.Files is { Count: > 0 }
+                ? BuildPackage(body.Files.ToDictionary(f => f.Key, f => Encoding.UTF8.GetBytes(f.Value)), body.Exe)
+                : null;
             if (string.IsNullOrWhiteSpace(body.Version) || body.Version.IndexOfAny(['/', '\\']) >= 0 || package == null)
-                return Results.Json(new { error = "invalid", detail = "version and packageBase64 or files are required" },
+                return Results.Json(new { error = "invalid", detail = "version and files are required" },
                     JsonOptions, statusCode: 400);
 
             packages[$"{appId}/{body.Version}"] = package;
