@@ -12,7 +12,8 @@
 //   GET  /api/account/activity       -> {logins:[{at,ip,device,ended,current}],transactions:[{amount,type,at}],
 //                                        spent:[{amount,item,at}],reviews:[{appId,rating,comment,email,at}]}
 //        newest first. logins = the sessions SessionEndpoints records (last 50): device as the client's
-//        heartbeat names it, ended null while live, else displaced|kicked|banned|signed_out; current = this session.
+//        heartbeat names it, ended null while live, else displaced|kicked|banned|signed_out;
+//        current = this session.
 //        transaction type topup|purchase|referral|withdrawal.
 //   GET  /api/referral               -> {code,earnings,minWithdrawal,wallet,walletCurrency}
 //   POST /api/referral/withdraw {amount,currency,wallet} -> referral (as GET)

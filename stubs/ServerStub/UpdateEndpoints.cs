@@ -4,8 +4,8 @@
 //   {"version":"1.0.0","mandatory":false,"exe":"name","releaseNotes":{"en":"...","ro":"..."}}
 // The package of <appId> <version> is built in memory at start from the files in
 // content/apps/<appId>/<version>/, with an app.manifest.json ({exe, files:[{path, sha256, size}]})
-// computed from them, so no binary is committed. The child apps' "exe" files there are small shell scripts: enough for the Linux tests,
-// not runnable on Windows.
+// computed from them, so no binary is committed. The child apps' "exe" files there are small shell
+// scripts: enough for the Linux tests, not runnable on Windows.
 //
 // The stand-in cannot sign with the maker's key, so "signature" is always null: the hub refuses the
 // hub and updater packages it serves at its signature check.
