@@ -655,8 +655,9 @@ public partial class App : Application
                 }
                 requestedApp = ConsumePendingLaunchAppId();
             }
-            // Restored in both outcomes; the login flow below sets its own mode anyway.
-            ShutdownMode = ShutdownMode.OnLastWindowClose;
+            // Kept explicit in both outcomes, so closing the login dialog cannot end the app before
+            // the hub is shown; the login flow below sets its own mode.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             if (outcome != SilentLaunchWindow.SilentOutcome.OpenBridge)
             {
                 // No request asked for the hub: nothing more to show.
