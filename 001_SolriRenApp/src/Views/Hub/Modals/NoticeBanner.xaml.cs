@@ -12,6 +12,8 @@ namespace SolriRen.App.Views.Hub.Modals;
 public partial class NoticeBanner : UserControl
 {
     private string? _ctaUrl;
+    // True while the slide-out runs; the banner is still Visible then but about to collapse.
+    private bool _hiding;
 
     public event Action? Dismissed;
     public event Action<string>? CtaRequested;
@@ -24,8 +26,8 @@ public partial class NoticeBanner : UserControl
     public void Show(string message, string type = "info", string? ctaLabel = null, string? ctaUrl = null)
     {
         // Capture visibility before any change: a banner already showing only swaps its text, icon
-        // and link in place and never replays the slide-in.
-        bool wasVisible = Visibility == Visibility.Visible;
+        // and link in place and never replays the slide-in. One that is sliding out slides in again.
+        bool wasVisible = Visibility == Visibility.Visible && !_hiding;
 
         NoticeRun.Text = message;
         NoticeIcon.Source = NoticeIcons.BannerSource(type);
@@ -74,7 +76,8 @@ public partial class NoticeBanner : UserControl
     private void AnimateIn()
     {
         // Clear any running height animation first; its held value would otherwise override the
-        // local Height set next.
+        // local Height set next. A slide-out in progress no longer collapses the banner.
+        _hiding = false;
         BannerBorder.BeginAnimation(FrameworkElement.HeightProperty, null);
         BannerBorder.Height = double.NaN; // auto/content-sized
 
@@ -119,6 +122,7 @@ public partial class NoticeBanner : UserControl
         }
         // Pin the height to a concrete value; animating from NaN (auto) is not possible.
         BannerBorder.Height = current;
+        _hiding = true;
 
         var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
         var height = new DoubleAnimation(current, 0, TimeSpan.FromMilliseconds(240))
@@ -129,6 +133,8 @@ public partial class NoticeBanner : UserControl
         // from a clean auto-sized, opaque state.
         height.Completed += (_, __) =>
         {
+            if (!_hiding) return;
+            _hiding = false;
             Visibility = Visibility.Collapsed;
             BannerBorder.BeginAnimation(FrameworkElement.HeightProperty, null);
             BannerBorder.Height = double.NaN;
