@@ -86,9 +86,9 @@ namespace SolriRen.App.Views.Hub.Support
             ComposerBox.TextChanged += (_, _) => UpdateComposerPlaceholder();
             ComposerBox.PreviewKeyDown += Composer_PreviewKeyDown;
 
-            LocalizationService.Instance.LanguageChanged += OnLanguageChanged;
             // The localization service is a singleton, so the handler is removed on Unloaded to
-            // stop it keeping this view alive.
+            // stop it keeping this view alive, and added again each time the view is loaded.
+            Loaded += (_, _) => LocalizationService.Instance.LanguageChanged += OnLanguageChanged;
             Unloaded += (_, _) => LocalizationService.Instance.LanguageChanged -= OnLanguageChanged;
         }
 
@@ -437,6 +437,8 @@ namespace SolriRen.App.Views.Hub.Support
             }
 
             var t = await account.GetTicketAsync(id);
+            // Another ticket was opened while this one loaded: its own load fills the view.
+            if (id != _threadId) return;
             // A null result is treated as a failed load, whatever the reason for it.
             if (t == null)
             {
@@ -584,6 +586,8 @@ namespace SolriRen.App.Views.Hub.Support
             if (result.Ok && result.Data != null)
             {
                 _messages.Add(ToMsg(result.Data));
+                // Kept in the cached ticket too, so a language switch re-renders it.
+                _openTicket?.Messages?.Add(result.Data);
                 ComposerBox.Clear();
                 UpdateComposerPlaceholder();
                 ScrollThreadToEndDeferred();
@@ -597,6 +601,7 @@ namespace SolriRen.App.Views.Hub.Support
                 // locally without reloading the thread.
                 if (result.ErrorKey == "ticket_closed")
                 {
+                    if (_openTicket != null) _openTicket.Status = "closed";
                     ApplyThreadStatus("closed");
                     ApplyComposerForStatus("closed");
                     _listDirty = true;
@@ -655,6 +660,8 @@ namespace SolriRen.App.Views.Hub.Support
                 // backend hard limits
                 SubjectBox.MaxLength = _subjectMax;
                 BodyBox.MaxLength = _messageMax;
+                // A form already open was filled from the defaults: its combo takes the server's list.
+                if (CreateRoot.Visibility == Visibility.Visible) BuildCategoryCombo();
                 UpdateSubjectCounter();
                 UpdateMessageCounter();
             }
