@@ -569,7 +569,9 @@ namespace SolriRen.App.Views
                     tx.SetResourceReference(TextBlock.ForegroundProperty, "LoginTextBrush");
                 }
                 // Filled cells and the caret cell use the accent border, and the rest stay idle.
-                // The caret cell also gets a thicker border, 2 instead of 1.5.
+                // The caret cell also gets a thicker border, 2 instead of 1.5. A held red wipe
+                // from a wrong code stays until a new digit is typed, then gives way to these.
+                if (text.Length > 0) _totpCellBrushes[i].BeginAnimation(SolidColorBrush.ColorProperty, null);
                 _totpCellBrushes[i].Color = (filled || caret) ? RecoveryAccent : idle;
                 _totpCells[i].BorderThickness = new Thickness(caret ? 2 : 1.5);
             }
