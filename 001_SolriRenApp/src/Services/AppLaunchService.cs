@@ -55,7 +55,7 @@ public static class AppLaunchService
                 CreateNoWindow = true,
                 Arguments = args
             };
-            var proc = Process.Start(psi);
+            using var proc = Process.Start(psi);
             // 20 means the process could not start; callers accept only 0 and 10 as success.
             if (proc == null) return 20;
             await proc.WaitForExitAsync();
@@ -385,7 +385,7 @@ public static class AppLaunchService
                 CreateNoWindow = true,
                 Arguments = $"--rollback {app.AppId} --server-url {serverUrl}"
             };
-            var proc = Process.Start(psi);
+            using var proc = Process.Start(psi);
             if (proc == null) return null;
             await proc.WaitForExitAsync();
             if (proc.ExitCode != 0) return null;
