@@ -35,13 +35,13 @@ public partial class App : Application
     {
         // The in-memory slot wins over the file, but only the file is drained when memory is
         // empty; a file written while memory already holds an id waits for the next call.
-        var fromMemory = PendingLaunchAppId;
-        if (fromMemory is null)
-            fromMemory = DrainPendingLaunchFile();
+        var appId = PendingLaunchAppId;
+        if (appId is null)
+            appId = DrainPendingLaunchFile();
         // Cleared on every call so the same id is never handed out twice, even when it came from
         // the file.
         PendingLaunchAppId = null;
-        return fromMemory;
+        return appId;
     }
 
     // -- pending-launch handoff file -----------------------------------------
@@ -227,7 +227,7 @@ public partial class App : Application
             IsIndeterminate = true, Height = 6,
             BorderThickness = new Thickness(0),
             Foreground = new System.Windows.Media.SolidColorBrush(
-                System.Windows.Media.Color.FromRgb(139, 92, 246)) { },
+                System.Windows.Media.Color.FromRgb(139, 92, 246)),
         };
         // Background follows the theme; the fixed foreground color stays the same in every theme.
         bar.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "HubInsetBrush");
@@ -240,7 +240,7 @@ public partial class App : Application
             Visibility = Visibility.Collapsed,
             Background = new System.Windows.Media.LinearGradientBrush(
                 System.Windows.Media.Color.FromRgb(124, 92, 224),
-                System.Windows.Media.Color.FromRgb(139, 92, 246), 0) { },
+                System.Windows.Media.Color.FromRgb(139, 92, 246), 0),
             Child = new System.Windows.Controls.TextBlock
             {
                 Text = loc["repair.retry"], FontSize = 12.5, FontWeight = FontWeights.Bold,
@@ -578,7 +578,7 @@ public partial class App : Application
         PendingLaunchAppId = launchArg;
         StartActivationListener();
         // Called only by the first instance, after the mutex is won.
-        ShortcutService.RelayPresent();
+        ShortcutService.EnsureHubShortcut();
         // Self-heal stale shortcuts; a no-op when nothing is wrong.
         ShortcutService.RepairExistingShortcuts();
 
@@ -600,12 +600,12 @@ public partial class App : Application
         // second instance still punts cleanly to the running Hub) but BEFORE
         // any login or hub window is created: a damaged install goes straight
         // to self-repair.
-        string icReason;
+        string integrityReason;
         // A failed check leaves the mutex held, so a second launch during repair still hands off
         // to this process.
-        if (!VerifyInstallIntegrity(out icReason))
+        if (!VerifyInstallIntegrity(out integrityReason))
         {
-            RunSelfRepairMode(icReason);
+            RunSelfRepairMode(integrityReason);
             return;
         }
 

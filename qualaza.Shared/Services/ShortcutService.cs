@@ -17,7 +17,7 @@ public static class ShortcutService
     /// Makes sure the Start-menu shortcut of the relay, the running hub, exists and points at this
     /// hub's exe (created when missing, retargeted when its target is gone).
     /// </summary>
-    public static void RelayPresent()
+    public static void EnsureHubShortcut()
     {
         if (!OperatingSystem.IsWindows() || Environment.ProcessPath is not { } hubExe) return;
         string link = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), HubShortcutName + ".lnk");

@@ -82,8 +82,7 @@ public static class AppLaunchService
             proc.EnableRaisingEvents = true;
             proc.Exited += (_, _) =>
             {
-                Process? removed;
-                _running.TryRemove(appId, out removed!);
+                _running.TryRemove(appId, out _);
                 RunningChanged?.Invoke(null, EventArgs.Empty);
             };
             RunningChanged?.Invoke(null, EventArgs.Empty);
@@ -100,8 +99,7 @@ public static class AppLaunchService
         if (_running.TryGetValue(appId, out var p))
         {
             try { if (!p.HasExited) return true; } catch { }
-            Process? removed;
-            _running.TryRemove(appId, out removed!);
+            _running.TryRemove(appId, out _);
         }
         try
         {
@@ -477,18 +475,12 @@ public static class AppLaunchService
 
     private static string? ResolveExePath(AppDescriptor app)
     {
-        string? exe = AppResolver.ResolveInstalledExe(app);
-        if (exe != null)
-            return exe;
-        return null;
+        return AppResolver.ResolveInstalledExe(app);
     }
 
     private static string? ResolveUpdaterExe()
     {
-        string? exe = AppResolver.ResolveInstalledExe(KnownApps.Updater);
-        if (exe != null)
-            return exe;
-        return null;
+        return AppResolver.ResolveInstalledExe(KnownApps.Updater);
     }
 
     /// <summary>

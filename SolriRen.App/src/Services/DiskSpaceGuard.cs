@@ -51,9 +51,9 @@ public static class DiskSpaceGuard
             return 0;
 
         // Only the beta channel adds a query; every other channel asks for the default manifest.
-        string channelQ = string.Equals(HubUpdater.ChannelName, "beta", StringComparison.OrdinalIgnoreCase)
+        string channelQuery = string.Equals(HubUpdater.ChannelName, "beta", StringComparison.OrdinalIgnoreCase)
             ? "?channel=beta" : string.Empty;
-        string url = serverUrl.TrimEnd('/') + "/api/update/manifest/" + Uri.EscapeDataString(appId) + channelQ;
+        string url = serverUrl.TrimEnd('/') + "/api/update/manifest/" + Uri.EscapeDataString(appId) + channelQuery;
 
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         string json = await Http.GetStringAsync(url, cts.Token).ConfigureAwait(false);

@@ -195,26 +195,26 @@ namespace SolriRen.App.Services
                 }
 
                 var appRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "qualaza", "Apps", "updater");
-                var ver = Path.Combine(appRoot, "versions", o.Version);
+                var versionDir = Path.Combine(appRoot, "versions", o.Version);
                 // An existing folder for the same version is removed before extraction, because
                 // ZipFile.ExtractToDirectory throws if a file already exists.
-                if (Directory.Exists(ver)) Directory.Delete(ver, true);
-                Directory.CreateDirectory(ver);
-                ZipFile.ExtractToDirectory(tmp, ver);
+                if (Directory.Exists(versionDir)) Directory.Delete(versionDir, true);
+                Directory.CreateDirectory(versionDir);
+                ZipFile.ExtractToDirectory(tmp, versionDir);
                 try { File.Delete(tmp); } catch { }
 
                 // exe name from app.manifest.json, with a default when it declares none.
                 var exe = "qualaza.Updater.exe";
-                var mf = Path.Combine(ver, "app.manifest.json");
-                if (File.Exists(mf))
+                var manifestPath = Path.Combine(versionDir, "app.manifest.json");
+                if (File.Exists(manifestPath))
                 {
-                    using var doc = JsonDocument.Parse(File.ReadAllText(mf));
-                    if (doc.RootElement.TryGetProperty("exe", out var ex) && !string.IsNullOrWhiteSpace(ex.GetString())) exe = ex.GetString()!;
+                    using var doc = JsonDocument.Parse(File.ReadAllText(manifestPath));
+                    if (doc.RootElement.TryGetProperty("exe", out var exeProp) && !string.IsNullOrWhiteSpace(exeProp.GetString())) exe = exeProp.GetString()!;
                 }
                 // This check runs before current.json is switched. A package without its exe is
                 // reported and left unreferenced, and the pointer keeps naming the working
                 // version.
-                if (!File.Exists(Path.Combine(ver, exe)))
+                if (!File.Exists(Path.Combine(versionDir, exe)))
                 {
                     Report(serverUrl, "failed", "bootstrap", null, o.Version, "updater bootstrap: exe missing in package");
                     return;
@@ -222,12 +222,12 @@ namespace SolriRen.App.Services
 
                 // THE ONE COMMIT POINT: atomically switch current.json. Nothing else
                 // (shortcuts/registry) is touched from the Hub.
-                var cj = Path.Combine(appRoot, "current.json");
-                var tmpCj = cj + ".tmp";
-                File.WriteAllText(tmpCj, JsonSerializer.Serialize(new CurrentPointer { Version = o.Version, Exe = exe }, HubUpdaterJson.Default.CurrentPointer));
+                var currentJson = Path.Combine(appRoot, "current.json");
+                var tmpCurrentJson = currentJson + ".tmp";
+                File.WriteAllText(tmpCurrentJson, JsonSerializer.Serialize(new CurrentPointer { Version = o.Version, Exe = exe }, HubUpdaterJson.Default.CurrentPointer));
                 // The pointer is written to a temp file first and then moved over current.json. A
                 // reader sees either the old or the new pointer, never a half-written one.
-                File.Move(tmpCj, cj, true);
+                File.Move(tmpCurrentJson, currentJson, true);
                 Report(serverUrl, "updated", "bootstrap", null, o.Version, "updater reinstalled by hub bootstrap");
             }
             catch (Exception ex)
@@ -419,8 +419,7 @@ namespace SolriRen.App.Services
         public static void SetChannel(string? channel)
         {
             // Any value other than "beta", including null, resets the channel to stable.
-            var normalised = string.Equals(channel, "beta", StringComparison.OrdinalIgnoreCase) ? "beta" : "stable";
-            _channel = normalised;
+            _channel = string.Equals(channel, "beta", StringComparison.OrdinalIgnoreCase) ? "beta" : "stable";
         }
 
         /// <summary>URL suffix carrying the active channel to the update backend.</summary>
@@ -449,7 +448,7 @@ namespace SolriRen.App.Services
             try
             {
                 if (!string.IsNullOrWhiteSpace(info.ReleaseNotes))
-                    SolriRen.App.Services.HubSettings.SetPendingNotes(info.Version, info.ReleaseNotes);
+                    HubSettings.SetPendingNotes(info.Version, info.ReleaseNotes);
             }
             catch { /* notes are nice to have */ }
         }
@@ -593,13 +592,13 @@ namespace SolriRen.App.Services
         {
             try
             {
-                var mf = Path.Combine(dir, "app.manifest.json");
-                if (File.Exists(mf))
+                var manifestPath = Path.Combine(dir, "app.manifest.json");
+                if (File.Exists(manifestPath))
                 {
-                    using var doc = JsonDocument.Parse(File.ReadAllText(mf));
-                    if (doc.RootElement.TryGetProperty("exe", out var e) && !string.IsNullOrWhiteSpace(e.GetString()))
+                    using var doc = JsonDocument.Parse(File.ReadAllText(manifestPath));
+                    if (doc.RootElement.TryGetProperty("exe", out var exeProp) && !string.IsNullOrWhiteSpace(exeProp.GetString()))
                     {
-                        var declared = Path.Combine(dir, e.GetString()!);
+                        var declared = Path.Combine(dir, exeProp.GetString()!);
                         if (File.Exists(declared)) return declared;
                     }
                 }
@@ -618,7 +617,7 @@ namespace SolriRen.App.Services
         /// </summary>
         private static async Task<T> OnUiAsync<T>(Func<T> f)
         {
-            var dispatcher = ((System.Windows.Threading.DispatcherObject?)System.Windows.Application.Current)?.Dispatcher;
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
             // Without a dispatcher, or when already on the UI thread, the delegate runs inline.
             // Calling InvokeAsync from the UI thread and awaiting it is avoided.
             if (dispatcher is null || dispatcher.CheckAccess()) return f();
