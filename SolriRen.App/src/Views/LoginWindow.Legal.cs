@@ -149,7 +149,7 @@ public partial class LoginWindow : Window
     private int _loadingDotState;
     private int _bannerFadeGen;
     private int _bannerOpGen;
-    private int _bannerCtxGen;
+    private int _bannerLoadGen;
     private BitmapImage? _bannerCurrentImg;
     private int _bannerIndex;
     private bool _bannersLoaded;

@@ -96,8 +96,8 @@ public partial class LoginWindow : Window
 
     // Theme-aware colour lookups: a colour resource found by key wins,
     // otherwise the fallback hex is used.
-    internal static Color ParseColor(string h)
-        => (Color)ColorConverter.ConvertFromString(h);
+    internal static Color ParseColor(string hex)
+        => (Color)ColorConverter.ConvertFromString(hex);
     private SolidColorBrush ResBrush(string colorKey, string fallbackHex)
     {
         // TryFindResource searches this window's resources, then the application's. The key must
@@ -112,17 +112,4 @@ public partial class LoginWindow : Window
         b.Freeze();
         return b;
     }
-    /// <summary>
-    /// The body is the same as ResBrush, so the same key and fallback give an equal colour.
-    /// </summary>
-    private SolidColorBrush pf(string colorKey, string fallbackHex)
-    {
-        var b = new SolidColorBrush(TryFindResource(colorKey) is Color c
-            ? c
-            : (Color)ColorConverter.ConvertFromString(fallbackHex));
-        b.Freeze();
-        return b;
-    }
-    internal static Color qr(string h)
-        => (Color)ColorConverter.ConvertFromString(h);
 }

@@ -48,7 +48,7 @@ namespace SolriRen.App.Views
             // starts - the user gets one signal that the check is alive.
             StartRecoveryVerifyUi();
             AnimateCellsPulse(true);
-            var (ok, code, extra) = await _accountService.VerifyRecoveryAsync(email, FormatRecoveryCode(clean));
+            var (ok, code, waitSeconds) = await _accountService.VerifyRecoveryAsync(email, FormatRecoveryCode(clean));
             AnimateCellsPulse(false);
             // Both the flag and the input are restored before any result branch. Every outcome,
             // including `return` on failure, leaves the card usable again.
@@ -71,10 +71,10 @@ namespace SolriRen.App.Views
                 else if (code == "too_many_attempts")
                 {
                     AnimateCellsError();
-                    // The wait in `extra` is divided by 60 and rounded up, with a floor of one
+                    // The wait in `waitSeconds` is divided by 60 and rounded up, with a floor of one
                     // minute. For example, 61 gives 2, 120 gives 2, and 0 gives 1. The message
                     // therefore never shows "0 minutes".
-                    int minutes = Math.Max(1, (int)Math.Ceiling(extra / 60.0));
+                    int minutes = Math.Max(1, (int)Math.Ceiling(waitSeconds / 60.0));
                     ShowRecoveryStatusKey("recover.err_too_many", true, false, minutes);
                 }
                 else
@@ -218,7 +218,7 @@ namespace SolriRen.App.Views
                 ConfirmPanel.Visibility = Visibility.Collapsed;
                 RecoveryPanel.Visibility = Visibility.Collapsed;
                 AppSubtitle.Text = Loc["auth.heading.login"];
-                AppVersion.Text = "v1.5.0";
+                AppVersion.Text = "v" + APP_VERSION;
                 AppVersion.FontSize = 11;
                 return;
             }
@@ -270,8 +270,8 @@ namespace SolriRen.App.Views
             // Splits the code into groups of four joined by dashes. For example, "ABCD1234EFGH"
             // becomes "ABCD-1234-EFGH". A 10-character input ends with a 2-character group
             // ("ABCD-1234-EF"), and an empty input gives "".
-            for (int i = 0; i < clean.Length; i += 4)
-                groups.Add(clean.Substring(i, Math.Min(4, clean.Length - i)));
+            for (int i = 0; i < clean.Length; i += RecoveryGroupSize)
+                groups.Add(clean.Substring(i, Math.Min(RecoveryGroupSize, clean.Length - i)));
             return string.Join("-", groups);
         }
 
@@ -345,7 +345,7 @@ namespace SolriRen.App.Views
             // Password updated and a fresh code is issued - log in right
             // away with the new password. If that fails, go back to the
             // login form with the email filled in.
-            var (loginOk, _, loginEmail, _, _) = await _accountService.LoginAsync(email, password, Loc.CurrentLanguage, null);
+            var (loginOk, _, _, _, _) = await _accountService.LoginAsync(email, password, Loc.CurrentLanguage, null);
             // The busy state is reset whether the follow-up login worked or not, so the button is
             // idle again on either path.
             _recoverySubmitting = false;
@@ -623,13 +623,12 @@ namespace SolriRen.App.Views
                 // Accepted - same green sweep + check as the recovery code
                 // flow, held for a beat so the seal reads before the screen
                 // moves on.
-                var okColor = Color.FromRgb(34, 197, 94);
-                var greenBrush = new SolidColorBrush(okColor);
+                var greenBrush = new SolidColorBrush(RecoverySuccess);
                 for (int i = 0; i < _totpCellBrushes.Count; i++)
                 {
                     // Each cell starts 55 ms after the previous one, so with six cells the last
                     // begins at 275 ms.
-                    var sweep = new ColorAnimation(okColor, new Duration(TimeSpan.FromMilliseconds(180)))
+                    var sweep = new ColorAnimation(RecoverySuccess, new Duration(TimeSpan.FromMilliseconds(180)))
                     { BeginTime = TimeSpan.FromMilliseconds(i * 55) };
                     _totpCellBrushes[i].BeginAnimation(SolidColorBrush.ColorProperty, sweep);
                 }

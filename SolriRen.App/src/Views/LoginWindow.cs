@@ -1417,7 +1417,7 @@ public partial class LoginWindow : Window
     private async Task LoadBannersAsync()
     {
         // A newer load (a language switch) supersedes this one.
-        int ctx = ++_bannerCtxGen;
+        int loadGen = ++_bannerLoadGen;
         _bannerTimer?.Stop();
         _bannersLoaded = false;
         BannerEmptyState.Visibility = Visibility.Collapsed;
@@ -1428,7 +1428,7 @@ public partial class LoginWindow : Window
             { RepeatBehavior = RepeatBehavior.Forever });
 
         var list = await _accountService.GetBannersAsync(Loc.CurrentLanguage);
-        if (ctx != _bannerCtxGen || _windowClosed) return;
+        if (loadGen != _bannerLoadGen || _windowClosed) return;
 
         _banners = list?.Where(b => !string.IsNullOrWhiteSpace(b.ImageUrl) || !string.IsNullOrWhiteSpace(b.Title)).ToList()
                    ?? new List<Banner>();
