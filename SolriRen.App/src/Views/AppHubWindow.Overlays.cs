@@ -308,7 +308,6 @@ public partial class AppHubWindow
         return row;
     }
 
-    /// <summary>"just now", "5 minutes ago", ... (the time.* texts).</summary>
     // ---- session ---------------------------------------------------------------------------
 
     /// <summary>Keeps the session alive; an ended session shows its modal, a live one gets the broadcasts.</summary>

@@ -99,7 +99,7 @@ public static class HubMessageDialog
             {
                 Text = "ⓘ",
                 FontSize = 26,
-                Foreground = System.Windows.Media.Brushes.White,
+                Foreground = Brushes.White,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             }
@@ -148,7 +148,7 @@ public static class HubMessageDialog
                 Text = ok,
                 FontSize = 13.5,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = System.Windows.Media.Brushes.White,
+                Foreground = Brushes.White,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             }
@@ -230,13 +230,13 @@ public static class HubMessageDialog
         {
             // The light or dark palette is merged before Brushes.xaml, so the brushes can resolve
             // against the colours they reference.
-            string resolved = ThemeService.Instance.IsDark
+            string paletteUri = ThemeService.Instance.IsDark
                 ? "pack://application:,,,/qualaza.Shared.Wpf;component/Themes/Colors.Dark.xaml"
                 : "pack://application:,,,/qualaza.Shared.Wpf;component/Themes/Colors.Light.xaml";
             var merged = new ResourceDictionary();
             merged.MergedDictionaries.Add(new ResourceDictionary
             {
-                Source = new Uri(resolved, UriKind.Absolute)
+                Source = new Uri(paletteUri, UriKind.Absolute)
             });
             merged.MergedDictionaries.Add(new ResourceDictionary
             {

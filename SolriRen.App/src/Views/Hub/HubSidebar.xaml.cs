@@ -83,10 +83,10 @@ public partial class HubSidebar : UserControl
 
     private static void OnIsCollapsedChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is HubSidebar sb)
+        if (d is HubSidebar sidebar)
         {
-            sb.ApplyWidth((bool)e.NewValue, sb._ready);
-            if (sb._ready)
+            sidebar.ApplyWidth((bool)e.NewValue, sidebar._ready);
+            if (sidebar._ready)
                 HubSettings.SetSidebarCollapsed((bool)e.NewValue);
         }
     }

@@ -11,7 +11,7 @@ using SolriRen.App.Localization;
 
 namespace SolriRen.App.Views.Hub.Modals;
 
-public partial class DeleteAppModal : System.Windows.Controls.UserControl
+public partial class DeleteAppModal : UserControl
 {
     public static readonly DependencyProperty CornerRadiusProperty =
         DependencyProperty.Register(
@@ -64,8 +64,7 @@ public partial class DeleteAppModal : System.Windows.Controls.UserControl
 
         TitleText.Text = L("apps.delete.title");
 
-        var body = L("apps.delete.body");
-        BodyText.Text = body.Replace("{app}", displayName);
+        BodyText.Text = L("apps.delete.body").Replace("{app}", displayName);
 
         CancelText.Text = L("apps.delete.cancel");
 
@@ -150,7 +149,7 @@ public partial class DeleteAppModal : System.Windows.Controls.UserControl
         _countdown.Stop();
         _armed = true;
         ConfirmText.Text = L("apps.delete.confirm");
-        ConfirmButton.Cursor = System.Windows.Input.Cursors.Hand;
+        ConfirmButton.Cursor = Cursors.Hand;
 
         ConfirmButton.BeginAnimation(
             OpacityProperty,
@@ -194,7 +193,7 @@ public partial class DeleteAppModal : System.Windows.Controls.UserControl
         {
             return value;
         }
-        return EnFallback.TryGetValue(key, out var fb) ? fb : key;
+        return EnFallback.TryGetValue(key, out var fallback) ? fallback : key;
     }
 
     private static readonly Dictionary<string, string> EnFallback =

@@ -11,7 +11,7 @@ using SolriRen.App.Services;
 
 namespace SolriRen.App.Views.Hub.Modals;
 
-public partial class InsufficientDiskSpaceModal : System.Windows.Controls.UserControl
+public partial class InsufficientDiskSpaceModal : UserControl
 {
     public static readonly DependencyProperty CornerRadiusProperty =
         DependencyProperty.Register(
@@ -49,9 +49,8 @@ public partial class InsufficientDiskSpaceModal : System.Windows.Controls.UserCo
         var requiredStr = DiskSpaceGuard.FormatBytes(check.RequiredBytes);
 
         TitleText.Text = L("apps.disk.title");
-        var body = L("apps.disk.body");
         // Simple placeholder replacement for {size}.
-        BodyText.Text = body.Replace("{size}", requiredStr);
+        BodyText.Text = L("apps.disk.body").Replace("{size}", requiredStr);
 
         RequiredLabel.Text = L("apps.disk.required");
         RequiredValue.Text = requiredStr;
@@ -150,7 +149,7 @@ public partial class InsufficientDiskSpaceModal : System.Windows.Controls.UserCo
             return value;
         }
         // Keys are looked up ignoring case; a key with no fallback is shown as is.
-        return EnFallback.TryGetValue(key, out var fb) ? fb : key;
+        return EnFallback.TryGetValue(key, out var fallback) ? fallback : key;
     }
 
     private static readonly Dictionary<string, string> EnFallback =

@@ -8,7 +8,7 @@ using System.Windows.Media.Imaging;
 
 namespace SolriRen.App.Views.Hub.Modals;
 
-public partial class LogoutModal : System.Windows.Controls.UserControl
+public partial class LogoutModal : UserControl
 {
     public static readonly DependencyProperty CornerRadiusProperty =
         DependencyProperty.Register(

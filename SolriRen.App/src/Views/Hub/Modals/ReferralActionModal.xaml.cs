@@ -16,8 +16,8 @@ namespace SolriRen.App.Views.Hub.Modals;
 /// </summary>
 public partial class ReferralActionModal : UserControl
 {
-    private readonly BitmapImage? _btc;
-    private readonly BitmapImage? _ltc;
+    private readonly BitmapImage? _btcLogo;
+    private readonly BitmapImage? _ltcLogo;
 
     public static readonly DependencyProperty CornerRadiusProperty =
         DependencyProperty.Register(nameof(CornerRadius), typeof(CornerRadius),
@@ -34,8 +34,8 @@ public partial class ReferralActionModal : UserControl
         InitializeComponent();
         // A missing logo yields null and an empty wallet image rather than an exception in the
         // constructor.
-        _btc = SafeImage("pack://application:,,,/Assets/CryptoLogos/btc.png");
-        _ltc = SafeImage("pack://application:,,,/Assets/CryptoLogos/ltc.png");
+        _btcLogo = SafeImage("pack://application:,,,/Assets/CryptoLogos/btc.png");
+        _ltcLogo = SafeImage("pack://application:,,,/Assets/CryptoLogos/ltc.png");
     }
 
     public CornerRadius CornerRadius
@@ -104,11 +104,11 @@ public partial class ReferralActionModal : UserControl
         // Remove the held opacity from a prior Hide or Show so setting 0 takes effect.
         BeginAnimation(OpacityProperty, null);
         Opacity = 0;
-        var spring = new CubicEase { EasingMode = EasingMode.EaseOut };
+        var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
         CardTransform.BeginAnimation(TranslateTransform.YProperty,
             new DoubleAnimation(-36, 0, TimeSpan.FromMilliseconds(360))
             {
-                EasingFunction = spring,
+                EasingFunction = ease,
             });
         BeginAnimation(OpacityProperty,
             new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(240)));
@@ -156,20 +156,20 @@ public partial class ReferralActionModal : UserControl
         // logos are ready.
         if (!IsLoaded) return; // initial check fires before the control is loaded
         var ltc = CcyLtc.IsChecked == true;
-        var slide = new CubicEase { EasingMode = EasingMode.EaseOut };
+        var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
         // From-less animation starts at the pill's current X, so quick toggling reverses smoothly;
         // PillTravel matches the 128px column width.
         PillTransform.BeginAnimation(TranslateTransform.XProperty,
             new DoubleAnimation(ltc ? PillTravel : 0, TimeSpan.FromMilliseconds(220))
             {
-                EasingFunction = slide,
+                EasingFunction = ease,
             });
         ShowWalletLogo(ltc, animate: true);
     }
 
     private void ShowWalletLogo(bool ltc, bool animate)
     {
-        WalletLogo.Source = ltc ? _ltc : _btc;
+        WalletLogo.Source = ltc ? _ltcLogo : _btcLogo;
         if (animate)
             WalletLogo.BeginAnimation(OpacityProperty,
                 new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(160)));
@@ -192,9 +192,9 @@ public partial class ReferralActionModal : UserControl
 
     private static string L(string key, string en)
     {
-        string v = SolriRen.App.Localization.LocalizationService.Instance[key];
+        string value = SolriRen.App.Localization.LocalizationService.Instance[key];
         // A result that is empty or the bracketed key itself counts as missing, e.g.
         // "[referral.modal.cancel]" falls back to "Cancel".
-        return !string.IsNullOrEmpty(v) && v != "[" + key + "]" ? v : en;
+        return !string.IsNullOrEmpty(value) && value != "[" + key + "]" ? value : en;
     }
 }

@@ -128,7 +128,7 @@ public partial class SessionDisplacedModal : UserControl
 
         var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
         CardTransform.BeginAnimation(
-            System.Windows.Media.TranslateTransform.YProperty,
+            TranslateTransform.YProperty,
             new DoubleAnimation(-36, 0, new Duration(TimeSpan.FromMilliseconds(360)))
             { EasingFunction = ease });
 

@@ -99,7 +99,7 @@ public partial class SessionEndedModal : UserControl
         var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
         // The card starts 36 px above its resting place and eases down to 0 over 360 ms.
         CardTransform.BeginAnimation(
-            System.Windows.Media.TranslateTransform.YProperty,
+            TranslateTransform.YProperty,
             new DoubleAnimation(-36, 0, new Duration(TimeSpan.FromMilliseconds(360)))
             { EasingFunction = ease });
 
