@@ -115,13 +115,13 @@ namespace SolriRen.App.Views.Hub.Controls
             {
                 RepeatBehavior = RepeatBehavior.Forever,
             };
-            IconRotate.BeginAnimation(System.Windows.Media.RotateTransform.AngleProperty, anim);
+            IconRotate.BeginAnimation(RotateTransform.AngleProperty, anim);
         }
 
         private void StopSpin()
         {
             // Passing null removes the animation, and the angle returns to its base value of 0.
-            IconRotate?.BeginAnimation(System.Windows.Media.RotateTransform.AngleProperty, null);
+            IconRotate?.BeginAnimation(RotateTransform.AngleProperty, null);
         }
 
         // ---------- Relative time ----------
@@ -145,7 +145,7 @@ namespace SolriRen.App.Views.Hub.Controls
             if (diff < TimeSpan.Zero) diff = TimeSpan.Zero;
 
             if (diff.TotalSeconds < 45)
-                return T("refresh.just_now");
+                return Localized("refresh.just_now");
             if (diff.TotalMinutes < 60)
             {
                 // Minutes are rounded while larger units are floored: 50 seconds gives 1 minute,
@@ -185,12 +185,12 @@ namespace SolriRen.App.Views.Hub.Controls
         {
             // Raises a floored zero to 1, so 45 seconds shows "1 minute".
             n = Math.Max(1, n); // 0 would read as past-tense-of-nothing
-            return F(n == 1 ? oneKey : otherKey, n);
+            return FormatLocalized(n == 1 ? oneKey : otherKey, n);
         }
 
         /// <summary>Active-language key value; missing keys fall back to a
         /// local English bundle so the tooltip still reads correctly.</summary>
-        private static string T(string key)
+        private static string Localized(string key)
         {
             string? value = null;
             // Any exception from the localization lookup is treated as a missing key and falls
@@ -206,9 +206,9 @@ namespace SolriRen.App.Views.Hub.Controls
             return EnFallback.TryGetValue(key, out var fallback) ? fallback : key;
         }
 
-        private static string F(string key, params object[] args)
+        private static string FormatLocalized(string key, params object[] args)
         {
-            var template = T(key);
+            var template = Localized(key);
             // A translated template with a bad placeholder is shown unformatted instead of
             // throwing out of the tooltip update.
             try { return string.Format(template, args); }

@@ -22,7 +22,7 @@ public partial class NotificationsPopup : UserControl
     /// the XAML's ListHostBox renders them.</summary>
     public ObservableCollection<UIElement> Rows { get; } = new();
 
-    /// <summary>Raised when user clicks “Delear all”.</summary>
+    /// <summary>Raised when user clicks “Delete all”.</summary>
     public event Action? DeleteAllRequested;
 
     /// <summary>Raised when user clicks Retry on a fetch-failure state.</summary>
@@ -37,7 +37,7 @@ public partial class NotificationsPopup : UserControl
         InitializeComponent();
         ListHostBox.ItemsSource = Rows;
         LoadEmptyBellIcon();
-        // The Delear-all confirm overlay reports Cancelled/Confirmed;
+        // The Delete-all confirm overlay reports Cancelled/Confirmed;
         // route them so the host sees DeleteAllRequested.
         ConfirmOverlay.Cancelled += () => ConfirmOverlay.Hide();
         // The overlay is not hidden here. It stays up until the host reports the outcome through
@@ -56,7 +56,7 @@ public partial class NotificationsPopup : UserControl
         // produced any children, leaves the cache empty so a later call searches again.
         if (_listScroll != null) return _listScroll;
         if (VisualTreeHelper.GetChildrenCount(ListHostBox) == 0) return null;
-        var q = new System.Collections.Generic.Queue<DependencyObject>();
+        var q = new Queue<DependencyObject>();
         q.Enqueue(ListHostBox);
         // Breadth-first search, so the first ScrollViewer found is the one nearest the ListBox,
         // not one nested inside a row.
@@ -101,7 +101,7 @@ public partial class NotificationsPopup : UserControl
         // Collapse the list whenever a non-list state is shown so the
         // scrollbar and any stray rows stay out of sight.
         ListRegion.Visibility = list ? Visibility.Visible : Visibility.Collapsed;
-        // Delear-all is only applicable when there's actually something
+        // Delete-all is only applicable when there's actually something
         // to delete. Hiding the button (rather than just disabling) keeps
         // the empty / loading / error states visually free of stray chrome.
         DeleteAllButton.Visibility = list ? Visibility.Visible : Visibility.Collapsed;
@@ -188,8 +188,7 @@ public partial class NotificationsPopup : UserControl
         if (_loadingMore || !_hasMore) return;
         _loadingMore = true;
         _loadMoreManual = manual;
-        var next = manual ? "loading" : "skeleton";
-        SetFooter(next);
+        SetFooter(manual ? "loading" : "skeleton");
         LoadMoreRequested?.Invoke();
     }
 
@@ -287,9 +286,9 @@ public partial class NotificationsPopup : UserControl
     {
         Color baseC, peakC;
         if (ThemeService.Instance.IsDark)
-        { baseC = H("#262732"); peakC = H("#3B3D4D"); }
+        { baseC = HexColor("#262732"); peakC = HexColor("#3B3D4D"); }
         else
-        { baseC = H("#E4E7EE"); peakC = H("#F4F6FB"); }
+        { baseC = HexColor("#E4E7EE"); peakC = HexColor("#F4F6FB"); }
 
         // The offset is in bounding-box widths. At X = -1 the bright band (stops 0.4–0.6) sits at
         // -0.6 to -0.4, off the left edge; at 0 it is centred; at 1 it is off the right edge.
@@ -421,5 +420,5 @@ public partial class NotificationsPopup : UserControl
     /// <summary>
     /// ConvertFromString throws on text it cannot parse, so only valid colour literals belong here.
     /// </summary>
-    internal static Color H(string h) => (Color)ColorConverter.ConvertFromString(h)!;
+    internal static Color HexColor(string hex) => (Color)ColorConverter.ConvertFromString(hex)!;
 }
