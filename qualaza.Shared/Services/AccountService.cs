@@ -58,8 +58,8 @@ public partial class AccountService
         return (true, null, 0);
     }
 
-    /// <summary>Checks a recovery code (formatted as groups of 4 joined by '-'); extra = retry-after in seconds.</summary>
-    public async Task<(bool ok, string? code, int extra)> VerifyRecoveryAsync(string email, string formattedCode)
+    /// <summary>Checks a recovery code (formatted as groups of 4 joined by '-'); retryAfter is in seconds.</summary>
+    public async Task<(bool ok, string? code, int retryAfter)> VerifyRecoveryAsync(string email, string formattedCode)
     {
         var reply = await SendAsync<JsonElement>(HttpMethod.Post, "/api/auth/recover/verify",
             new RecoveryVerifyRequest(email, formattedCode));

@@ -66,7 +66,7 @@ public class AccountServiceTests
             Assert.Equal("invalid_code", (await service.VerifyRecoveryAsync(target, "BBBB-BBBB-BBBB-BBBB-BBBB-BBBB")).code);
         var locked = await service.VerifyRecoveryAsync(target, "BBBB-BBBB-BBBB-BBBB-BBBB-BBBB");
         Assert.Equal("too_many_attempts", locked.code);
-        Assert.InRange(locked.extra, 1, 900);
+        Assert.InRange(locked.retryAfter, 1, 900);
     }
 
     [Fact]
